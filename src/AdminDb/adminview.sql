@@ -1,0 +1,1 @@
+-- adminview.sql: views of the admin database.

@@ -1,0 +1,1 @@
+-- index.sql: indexes of the admin tables.

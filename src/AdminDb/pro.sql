@@ -1,0 +1,1 @@
+-- pro.sql: stored procedures of the admin database.

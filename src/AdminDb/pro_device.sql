@@ -1,0 +1,1 @@
+-- pro_device.sql: procedures for devices.

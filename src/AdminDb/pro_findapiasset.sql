@@ -1,0 +1,1 @@
+-- pro_findapiasset.sql: procedures that find assets for the API.

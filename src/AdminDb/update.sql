@@ -1,0 +1,1 @@
+-- update.sql: column changes to the admin tables.

@@ -1,0 +1,1 @@
+-- fn_getnames.sql: functions that get names.

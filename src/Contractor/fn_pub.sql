@@ -1,0 +1,1 @@
+-- fn_pub.sql: shared functions of the contractor database.

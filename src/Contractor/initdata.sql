@@ -1,0 +1,1 @@
+-- initdata.sql: initial data of the contractor database.

@@ -1,0 +1,1 @@
+-- pro_assignjobsitemachine.sql: procedures that assign machines to jobsites.

@@ -1,0 +1,1 @@
+-- pro_deluser.sql: procedures that delete users.

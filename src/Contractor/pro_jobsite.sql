@@ -1,0 +1,1 @@
+-- pro_jobsite.sql: procedures for jobsites.

@@ -1,0 +1,1 @@
+-- pro_machineaudit.sql: procedures for the machine audit.

@@ -1,0 +1,1 @@
+-- pro_pm_alerts.sql: procedures for preventive maintenance alerts.

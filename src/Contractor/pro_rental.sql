@@ -1,0 +1,1 @@
+-- pro_rental.sql: procedures for rentals.

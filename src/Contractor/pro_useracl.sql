@@ -1,0 +1,1 @@
+-- pro_useracl.sql: procedures for user access control lists.

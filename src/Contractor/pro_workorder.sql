@@ -1,0 +1,1 @@
+-- pro_workorder.sql: procedures for work orders.

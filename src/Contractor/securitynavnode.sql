@@ -1,0 +1,1 @@
+-- securitynavnode.sql: security navigation nodes.

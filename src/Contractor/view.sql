@@ -1,0 +1,1 @@
+-- view.sql: views of the contractor database.

@@ -1,0 +1,1 @@
+-- INDEX.SQL: indexes of the master tables.

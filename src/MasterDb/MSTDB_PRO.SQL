@@ -1,0 +1,1 @@
+-- MSTDB_PRO.SQL: stored procedures of the master database.

@@ -1,0 +1,1 @@
+-- UPDATE.SQL: column changes to the master tables.

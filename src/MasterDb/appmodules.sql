@@ -1,0 +1,1 @@
+-- appmodules.sql: application modules.

@@ -1,0 +1,1 @@
+-- autoservice.sql: automatic services.

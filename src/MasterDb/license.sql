@@ -1,0 +1,1 @@
+-- license.sql: licence records.

@@ -1,0 +1,1 @@
+-- HarshDrivingParams.sql: harsh driving parameters.

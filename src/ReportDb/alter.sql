@@ -1,0 +1,1 @@
+-- alter.sql: column changes to the report tables.

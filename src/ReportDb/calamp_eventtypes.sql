@@ -1,0 +1,1 @@
+-- calamp_eventtypes.sql: CalAmp event types.

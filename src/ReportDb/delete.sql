@@ -1,0 +1,1 @@
+-- delete.sql: removal of obsolete report objects.

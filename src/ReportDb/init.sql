@@ -1,0 +1,1 @@
+-- init.sql: initial data of the report database.

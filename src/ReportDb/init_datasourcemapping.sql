@@ -1,0 +1,1 @@
+-- init_datasourcemapping.sql: initial data source mappings.

@@ -1,0 +1,1 @@
+-- pro_asset_audit.sql: procedures for the asset audit.

@@ -1,0 +1,1 @@
+-- pro_assetdatasource.sql: procedures for asset data sources.

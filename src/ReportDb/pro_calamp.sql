@@ -1,0 +1,1 @@
+-- pro_calamp.sql: procedures for CalAmp devices.

@@ -1,0 +1,1 @@
+-- pro_cat.sql: procedures for CAT data.

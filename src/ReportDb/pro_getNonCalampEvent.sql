@@ -1,0 +1,1 @@
+-- pro_getNonCalampEvent.sql: procedures that get non-CalAmp events.

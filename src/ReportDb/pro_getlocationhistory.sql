@@ -1,0 +1,1 @@
+-- pro_getlocationhistory.sql: procedures that get location history.

@@ -1,0 +1,1 @@
+-- pro_recalc_enginehours.sql: procedures that recalculate engine hours.

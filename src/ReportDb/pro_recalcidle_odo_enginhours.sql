@@ -1,0 +1,1 @@
+-- pro_recalcidle_odo_enginhours.sql: procedures that recalculate idle time, odometer and engine hours.

@@ -1,0 +1,1 @@
+-- pro_updateasset.sql: procedures that update assets.

@@ -1,0 +1,1 @@
+-- tables_us.sql: report tables for US units.
